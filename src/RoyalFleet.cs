@@ -14,7 +14,7 @@ using ValheimVehicles.SharedScripts;
 
 [BepInPlugin("local.valheim.royalfleet", "Royal Fleet", "3.0.24")]
 [BepInDependency("zolantris.ValheimRAFT", "5.1.3")]
-public sealed class RoyalFleet : BaseUnityPlugin
+public sealed partial class RoyalFleet : BaseUnityPlugin
 {
     internal const string RaftName = "ValheimVehicles_WaterVehicleShip_Valmod";
     internal const string RaftHullName = "ValmodRAFTHull";
@@ -84,6 +84,9 @@ public sealed class RoyalFleet : BaseUnityPlugin
         harmony.Patch(
             AccessTools.Method(typeof(Player), "UpdatePlacementGhost"),
             postfix: new HarmonyMethod(AccessTools.Method(typeof(RoyalFleet), nameof(DeckPlacement))));
+        harmony.Patch(
+            AccessTools.Method(typeof(WearNTear), "ApplyDamage"),
+            prefix: new HarmonyMethod(AccessTools.Method(typeof(RoyalFleet), nameof(ProtectShipAndCargo))));
         harmony.Patch(
             AccessTools.Method(typeof(GameCamera), "UpdateCamera"),
             postfix: new HarmonyMethod(AccessTools.Method(typeof(RoyalFleet), nameof(DrivingCamera))));

@@ -4,8 +4,6 @@ using UnityEngine;
 using System;
 using System.Collections;
 
-namespace RoyalFleet
-{
     /// <summary>Waits for the vehicle's native controllers, then adds the raft's hull, helm and mast pieces.</summary>
     public sealed class ValmodRaftSetup : MonoBehaviour
     {
@@ -52,8 +50,8 @@ namespace RoyalFleet
                     GameObject found = ZNetScene.instance.FindInstance(storedId);
                     if (found)
                     {
-                        ZNetView childView = found.GetComponent<ZNetView>();
-                        if (childView && !manager.PiecesController.m_pieces.Contains(childView)) manager.PiecesController.AddNewPiece(childView);
+                        ZNetView existingView = found.GetComponent<ZNetView>();
+                        if (existingView && !manager.PiecesController.m_pieces.Contains(existingView)) manager.PiecesController.AddNewPiece(existingView);
                     }
                     continue;
                 }
@@ -132,4 +130,3 @@ namespace RoyalFleet
             }
         }
     }
-}
