@@ -150,7 +150,7 @@ public class Object
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             foreach (FieldInfo field in t.GetFields(flags))
             {
-                if (field.IsNotSerialized) continue;
+                if ((field.Attributes & FieldAttributes.NotSerialized) != 0) continue;
                 if (user && (field.IsInitOnly || !(field.IsPublic || field.IsDefined(typeof(SerializeField), false)))) continue;
                 fields.Add(field);
             }
