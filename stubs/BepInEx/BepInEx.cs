@@ -157,7 +157,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info   ", data);
-        public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error  ", data);
 
         void Write(string level, object data)

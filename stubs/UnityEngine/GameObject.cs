@@ -26,14 +26,6 @@ public sealed class GameObject : Object
         Engine.GameObjects.Add(this);
     }
 
-    public GameObject(string name, params Type[] components) : this(name)
-    {
-        foreach (Type type in components)
-        {
-            if (type != typeof(Transform)) AddComponent(type);
-        }
-    }
-
     public Transform transform => transformValue;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
@@ -86,33 +78,6 @@ public sealed class GameObject : Object
         }
         return default;
     }
-
-    public Component GetComponent(Type type)
-    {
-        foreach (Component component in components)
-        {
-            if (type.IsInstanceOfType(component)) return component;
-        }
-        return null;
-    }
-
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component != null;
-    }
-
-    public T[] GetComponents<T>()
-    {
-        var result = new List<T>();
-        foreach (Component component in components)
-        {
-            if (component is T match) result.Add(match);
-        }
-        return result.ToArray();
-    }
-
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
     public T GetComponentInParent<T>(bool includeInactive)
     {
@@ -230,19 +195,8 @@ public class Component : Object
         }
     }
 
-    public string tag
-    {
-        get => gameObjectValue.tag;
-        set => gameObjectValue.tag = value;
-    }
-
-    public bool CompareTag(string tag) => gameObjectValue.CompareTag(tag);
     public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObjectValue.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => gameObjectValue.TryGetComponent(out component);
-    public T[] GetComponents<T>() => gameObjectValue.GetComponents<T>();
     public T GetComponentInParent<T>() => gameObjectValue.GetComponentInParent<T>(false);
-    public T GetComponentInParent<T>(bool includeInactive) => gameObjectValue.GetComponentInParent<T>(includeInactive);
     public T GetComponentInChildren<T>() => gameObjectValue.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => gameObjectValue.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => gameObjectValue.GetComponentsInChildren<T>(false);
@@ -307,11 +261,6 @@ public class MonoBehaviour : Behaviour
         Engine.Coroutines.Add(coroutine);
         Engine.Step(coroutine);
         return coroutine;
-    }
-
-    public void StopCoroutine(Coroutine routine)
-    {
-        if (routine is not null && routine.owner == this) routine.Finish();
     }
 
     public void StopAllCoroutines()
@@ -457,7 +406,6 @@ public static class Engine
     public static void RunFrame(float deltaTime)
     {
         Time.deltaTime = deltaTime;
-        Time.unscaledDeltaTime = deltaTime;
         Time.time += deltaTime;
         Time.unscaledTime += deltaTime;
         Time.frameCount++;

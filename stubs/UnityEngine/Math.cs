@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine (UnityEngine): plain vector, quaternion, matrix, colour, ray and bounds maths for running the plugin without Unity.
 using System;
 using System.Globalization;
-using System.Linq;
 
 namespace UnityEngine;
 
-public struct Vector2 : IEquatable<Vector2>
+public struct Vector2
 {
     public float x;
     public float y;
@@ -15,27 +14,6 @@ public struct Vector2 : IEquatable<Vector2>
         this.x = x;
         this.y = y;
     }
-
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b)
-    {
-        float dx = a.x - b.x, dy = a.y - b.y;
-        return dx * dx + dy * dy < 9.99999944E-11f;
-    }
-
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-    public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
-    public override bool Equals(object other) => other is Vector2 v && Equals(v);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-    public override string ToString() => "(" + Mathf.Text(x) + ", " + Mathf.Text(y) + ")";
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -49,13 +27,6 @@ public struct Vector3 : IEquatable<Vector3>
         this.x = x;
         this.y = y;
         this.z = z;
-    }
-
-    public Vector3(float x, float y)
-    {
-        this.x = x;
-        this.y = y;
-        z = 0f;
     }
 
     public float this[int index]
@@ -83,8 +54,6 @@ public struct Vector3 : IEquatable<Vector3>
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public Vector3 normalized => Normalize(this);
 
-    public void Normalize() => this = Normalize(this);
-
     public static Vector3 Normalize(Vector3 value)
     {
         float length = value.magnitude;
@@ -95,10 +64,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -109,32 +75,11 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
-    public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-    {
-        float sqr = Dot(onNormal, onNormal);
-        return sqr < Mathf.Epsilon ? zero : onNormal * Dot(vector, onNormal) / sqr;
-    }
-
-    public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
-
     public static float Angle(Vector3 from, Vector3 to)
     {
         float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
         if (denominator < 1E-15f) return 0f;
         return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-    {
-        Vector3 delta = target - current;
-        float distance = delta.magnitude;
-        if (distance == 0f || (maxDistanceDelta >= 0f && distance <= maxDistanceDelta)) return target;
-        return current + delta / distance * maxDistanceDelta;
-    }
-
-    public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-    {
-        return vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
     }
 
     public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
@@ -164,7 +109,7 @@ public struct Vector3Int : IEquatable<Vector3Int>
     public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
 }
 
-public struct Quaternion : IEquatable<Quaternion>
+public struct Quaternion
 {
     public float x;
     public float y;
@@ -237,30 +182,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return FromBasis(axisX, axisY, axisZ);
     }
 
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float sign = Dot(a, b) < 0f ? -1f : 1f;
-        return Normalized(new Quaternion(a.x + (sign * b.x - a.x) * t, a.y + (sign * b.y - a.y) * t,
-            a.z + (sign * b.z - a.z) * t, a.w + (sign * b.w - a.w) * t));
-    }
-
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float dot = Dot(a, b);
-        if (dot < 0f)
-        {
-            b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            dot = -dot;
-        }
-        if (dot > 0.9995f) return Lerp(a, b, t);
-        double theta = Math.Acos(dot);
-        float wa = (float)(Math.Sin((1 - t) * theta) / Math.Sin(theta));
-        float wb = (float)(Math.Sin(t * theta) / Math.Sin(theta));
-        return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-    }
-
     public static Quaternion operator *(Quaternion a, Quaternion b)
     {
         return new Quaternion(
@@ -280,14 +201,6 @@ public struct Quaternion : IEquatable<Quaternion>
             (xy + wz) * p.x + (1f - (xx + zz)) * p.y + (yz - wx) * p.z,
             (xz - wy) * p.x + (yz + wx) * p.y + (1f - (xx + yy)) * p.z);
     }
-
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-    public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-    public override bool Equals(object other) => other is Quaternion q && Equals(q);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => "(" + Mathf.Text(x, "F5") + ", " + Mathf.Text(y, "F5") + ", " + Mathf.Text(z, "F5") + ", " + Mathf.Text(w, "F5") + ")";
 
     internal static Quaternion Normalized(Quaternion q)
     {
@@ -359,8 +272,6 @@ public struct Matrix4x4
     public float m02, m12, m22, m32;
     public float m03, m13, m23, m33;
 
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
     public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
     {
         Vector3 x = rotation * new Vector3(scale.x, 0f, 0f);
@@ -386,13 +297,6 @@ public struct Matrix4x4
     }
 
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => FromNumerics(b.ToNumerics() * a.ToNumerics());
-
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector3 result = MultiplyPoint3x4(p);
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return w == 0f ? result : result / w;
-    }
 
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -427,45 +331,24 @@ public static class Mathf
 {
     public const float PI = 3.14159274f;
     public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
     public const float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
-
-    public static float Min(params float[] values) => values.Length == 0 ? 0f : values.Min();
-    public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
 
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
-    public static float Sin(float f) => (float)Math.Sin(f);
-    public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
     public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Floor(float f) => (float)Math.Floor(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-    public static float Round(float f) => (float)Math.Round(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-    public static float Exp(float power) => (float)Math.Exp(power);
-    public static float Log(float f) => (float)Math.Log(f);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
     public static float MoveTowards(float current, float target, float maxDelta)
     {
@@ -480,15 +363,10 @@ public static class Mathf
         return delta > 180f ? delta - 360f : delta;
     }
 
-    public static bool Approximately(float a, float b)
-    {
-        return Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-    }
-
     internal static string Text(float value, string format = "F2") => value.ToString(format, CultureInfo.InvariantCulture);
 }
 
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public float r;
     public float g;
@@ -503,27 +381,8 @@ public struct Color : IEquatable<Color>
         this.a = a;
     }
 
-    public Color(float r, float g, float b) : this(r, g, b, 1f)
-    {
-    }
-
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-
-    public static bool operator ==(Color x, Color y)
-    {
-        float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
-        return dr * dr + dg * dg + db * db + da * da < 9.99999944E-11f;
-    }
-
-    public static bool operator !=(Color x, Color y) => !(x == y);
-    public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-    public override bool Equals(object other) => other is Color c && Equals(c);
-    public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-    public override string ToString() => "RGBA(" + Mathf.Text(r, "F3") + ", " + Mathf.Text(g, "F3") + ", " + Mathf.Text(b, "F3") + ", " + Mathf.Text(a, "F3") + ")";
 }
 
 public struct Ray
@@ -561,15 +420,6 @@ public struct Bounds
         extents = (high - low) * 0.5f;
     }
 
-    public bool Contains(Vector3 point)
-    {
-        Vector3 low = min, high = max;
-        return point.x >= low.x && point.x <= high.x && point.y >= low.y && point.y <= high.y
-            && point.z >= low.z && point.z <= high.z;
-    }
-
-    public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
     public bool IntersectRay(Ray ray, out float distance)
     {
         bool hit = Slab(ray.origin, ray.direction, min, max, out float enter, out _, out _);
@@ -604,16 +454,5 @@ public struct Bounds
             if (enter > exit) return false;
         }
         return exit >= 0f;
-    }
-
-    // World-space axis-aligned box around this box transformed by the matrix.
-    internal Bounds Transformed(Matrix4x4 m)
-    {
-        Vector3 e = extents;
-        var worldSize = 2f * new Vector3(
-            Math.Abs(m.m00) * e.x + Math.Abs(m.m01) * e.y + Math.Abs(m.m02) * e.z,
-            Math.Abs(m.m10) * e.x + Math.Abs(m.m11) * e.y + Math.Abs(m.m12) * e.z,
-            Math.Abs(m.m20) * e.x + Math.Abs(m.m21) * e.y + Math.Abs(m.m22) * e.z);
-        return new Bounds(m.MultiplyPoint3x4(center), worldSize);
     }
 }

@@ -43,11 +43,6 @@ public class Object
         return Clone(original, null, false, false, default, default);
     }
 
-    public static T Instantiate<T>(T original, Transform parent) where T : Object
-    {
-        return Clone(original, parent, false, false, default, default);
-    }
-
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
     {
         return Clone(original, parent, worldPositionStays, false, default, default);
@@ -58,22 +53,12 @@ public class Object
         return Clone(original, null, false, true, position, rotation);
     }
 
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-    {
-        return Clone(original, parent, false, true, position, rotation);
-    }
-
     // Takes effect when the engine next flushes: at the end of the current or next frame.
     public static void Destroy(Object obj)
     {
         if (!obj || obj.destroyQueued) return;
         obj.destroyQueued = true;
         Engine.QueueDestroy(obj);
-    }
-
-    public static void DestroyImmediate(Object obj)
-    {
-        if (obj) Engine.DestroyNow(obj);
     }
 
     public static void DontDestroyOnLoad(Object target)
@@ -186,7 +171,6 @@ public class Object
 public static class Debug
 {
     public static void Log(object message) => Console.WriteLine(message ?? "Null");
-    public static void LogWarning(object message) => Console.WriteLine("Warning: " + (message ?? "Null"));
     public static void LogError(object message) => Console.Error.WriteLine("Error: " + (message ?? "Null"));
     public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
 }
@@ -196,38 +180,10 @@ public static class Time
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
     public static float unscaledTime { get; internal set; }
-    public static float unscaledDeltaTime { get; internal set; }
     public static int frameCount { get; internal set; }
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-}
-
-public static class Application
-{
-    public static bool isPlaying => true;
 }
 
 [AttributeUsage(AttributeTargets.Field)]
 public sealed class SerializeField : Attribute
 {
-}
-
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class HideInInspector : Attribute
-{
-}
-
-[AttributeUsage(AttributeTargets.Class, Inherited = false)]
-public sealed class DisallowMultipleComponent : Attribute
-{
-}
-
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent : Attribute
-{
-    public Type m_Type0;
-
-    public RequireComponent(Type requiredComponent)
-    {
-        m_Type0 = requiredComponent;
-    }
 }

@@ -14,7 +14,6 @@ public enum QueryTriggerInteraction
 [Flags]
 public enum MeshColliderCookingOptions
 {
-    None = 0,
     CookForFasterSimulation = 2,
     EnableMeshCleaning = 4,
     WeldColocatedVertices = 8,
@@ -24,16 +23,6 @@ public enum MeshColliderCookingOptions
 [Flags]
 public enum RigidbodyConstraints
 {
-    None = 0,
-    FreezePositionX = 2,
-    FreezePositionY = 4,
-    FreezePositionZ = 8,
-    FreezePosition = 14,
-    FreezeRotationX = 16,
-    FreezeRotationY = 32,
-    FreezeRotationZ = 64,
-    FreezeRotation = 112,
-    FreezeAll = 126
 }
 
 public struct RaycastHit
@@ -44,8 +33,6 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider => colliderValue;
-    public Transform transform => colliderValue ? colliderValue.transform : null;
-    public Rigidbody rigidbody => colliderValue ? colliderValue.attachedRigidbody : null;
 }
 
 public class Collider : Component
@@ -53,9 +40,6 @@ public class Collider : Component
     public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
     public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
-    public Bounds bounds => LocalBounds.Transformed(transform.localToWorldMatrix);
-
-    internal virtual Bounds LocalBounds => default;
 
     internal override void OnAttach() => Engine.Colliders.Add(this);
     internal override void OnDetach() => Engine.Colliders.Remove(this);
@@ -89,8 +73,6 @@ public class BoxCollider : Collider
     public Vector3 center { get; set; }
     public Vector3 size { get; set; } = Vector3.one;
 
-    internal override Bounds LocalBounds => new Bounds(center, size);
-
     internal override bool RayTest(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
     {
         return LocalRayTest(origin, direction, maxDistance, TestBox, out hit);
@@ -108,48 +90,11 @@ public class BoxCollider : Collider
     }
 }
 
-public class SphereCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-
-    internal override Bounds LocalBounds => new Bounds(center, Vector3.one * (radius * 2f));
-
-    internal override bool RayTest(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
-    {
-        hit = default;
-        Vector3 scale = transform.lossyScale;
-        float worldRadius = radius * Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z)));
-        Vector3 worldCenter = transform.TransformPoint(center);
-        Vector3 offset = origin - worldCenter;
-        float c = offset.sqrMagnitude - worldRadius * worldRadius;
-        float b = Vector3.Dot(offset, direction);
-        float discriminant = b * b - c;
-        if (c <= 0f || discriminant < 0f) return false;
-        float distance = -b - (float)Math.Sqrt(discriminant);
-        if (distance < 0f || distance > maxDistance) return false;
-        Vector3 point = origin + direction * distance;
-        hit = new RaycastHit { point = point, normal = (point - worldCenter).normalized, distance = distance, colliderValue = this };
-        return true;
-    }
-}
-
 public class CapsuleCollider : Collider
 {
-    public Vector3 center { get; set; }
     public float radius { get; set; } = 0.5f;
     public float height { get; set; } = 2f;
     public int direction { get; set; } = 1;
-
-    internal override Bounds LocalBounds
-    {
-        get
-        {
-            Vector3 size = Vector3.one * (radius * 2f);
-            if (direction >= 0 && direction < 3) size[direction] = Math.Max(height, radius * 2f);
-            return new Bounds(center, size);
-        }
-    }
 }
 
 public class MeshCollider : Collider
@@ -160,8 +105,6 @@ public class MeshCollider : Collider
     public MeshColliderCookingOptions cookingOptions { get; set; } =
         MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning
         | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
-
-    internal override Bounds LocalBounds => sharedMesh ? sharedMesh.bounds : default;
 
     internal override bool RayTest(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
     {
@@ -218,41 +161,10 @@ public class Rigidbody : Component
     public RigidbodyConstraints constraints { get; set; }
     public Vector3 linearVelocity { get; set; }
     public Vector3 angularVelocity { get; set; }
-    public bool isKinematic { get; set; }
-    public bool useGravity { get; set; } = true;
-
-    public Vector3 velocity
-    {
-        get => linearVelocity;
-        set => linearVelocity = value;
-    }
-
-    public Vector3 position
-    {
-        get => transform.position;
-        set => transform.position = value;
-    }
-
-    public Quaternion rotation
-    {
-        get => transform.rotation;
-        set => transform.rotation = value;
-    }
 
     public Vector3 GetPointVelocity(Vector3 worldPoint)
     {
         return linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-    }
-
-    // One fixed step of a constant force or torque, applied straight to the velocity.
-    public void AddForce(Vector3 force)
-    {
-        if (!isKinematic && mass > 0f) linearVelocity += force / mass * Time.fixedDeltaTime;
-    }
-
-    public void AddTorque(Vector3 torque)
-    {
-        if (!isKinematic) angularVelocity = Vector3.ClampMagnitude(angularVelocity + torque * Time.fixedDeltaTime, maxAngularVelocity);
     }
 }
 
@@ -266,17 +178,10 @@ public struct LayerMask
         "", "", "", "", ""
     };
 
-    public int value { get; set; }
-
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int value) => new LayerMask { value = value };
-
     public static int NameToLayer(string layerName)
     {
         return string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
     }
-
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] : "";
 
     public static int GetMask(params string[] layerNames)
     {
@@ -294,17 +199,10 @@ public static class Physics
 {
     public const int IgnoreRaycastLayer = 4;
     public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-    public const int AllLayers = -1;
     static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
     static readonly List<RaycastHit> buffer = new List<RaycastHit>();
 
     public static bool queriesHitTriggers { get; set; } = true;
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        return Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-    }
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -318,12 +216,6 @@ public static class Physics
         return buffer.Count > 0;
     }
 
-    public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        return Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-    }
-
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
     {
@@ -335,12 +227,6 @@ public static class Physics
     {
         Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
         return buffer.ToArray();
-    }
-
-    public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
     }
 
     public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,

@@ -7,10 +7,7 @@ namespace UnityEngine;
 
 public enum TextureFormat
 {
-    Alpha8 = 1,
-    RGB24 = 3,
-    RGBA32 = 4,
-    ARGB32 = 5
+    RGBA32 = 4
 }
 
 public sealed class Mesh : Object
@@ -60,27 +57,12 @@ public sealed class Mesh : Object
         }
     }
 
-    public int subMeshCount
-    {
-        get => subMeshes.Count;
-        set
-        {
-            while (subMeshes.Count > Math.Max(value, 0)) subMeshes.RemoveAt(subMeshes.Count - 1);
-            while (subMeshes.Count < value) subMeshes.Add(new int[0]);
-        }
-    }
-
     public void SetVertices(List<Vector3> inVertices) => SetVertices(inVertices.ToArray());
 
     public void SetVertices(Vector3[] inVertices)
     {
         vertexData = Copy(inVertices);
         RecalculateBounds();
-    }
-
-    public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
-    {
-        SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
     }
 
     public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
@@ -96,8 +78,6 @@ public sealed class Mesh : Object
         if (calculateBounds) RecalculateBounds();
     }
 
-    public int[] GetTriangles(int submesh) => Read(Copy(subMeshes[submesh]), "triangles");
-
     public void RecalculateBounds()
     {
         if (vertexData.Length == 0)
@@ -108,25 +88,6 @@ public sealed class Mesh : Object
         var box = new Bounds(vertexData[0], Vector3.zero);
         foreach (Vector3 vertex in vertexData) box.Encapsulate(vertex);
         bounds = box;
-    }
-
-    // Area-weighted face normals summed per vertex.
-    public void RecalculateNormals()
-    {
-        var sums = new Vector3[vertexData.Length];
-        foreach (int[] part in subMeshes)
-        {
-            for (int i = 0; i + 2 < part.Length; i += 3)
-            {
-                Vector3 a = vertexData[part[i]];
-                Vector3 face = Vector3.Cross(vertexData[part[i + 1]] - a, vertexData[part[i + 2]] - a);
-                sums[part[i]] += face;
-                sums[part[i + 1]] += face;
-                sums[part[i + 2]] += face;
-            }
-        }
-        for (int i = 0; i < sums.Length; i++) sums[i] = sums[i].normalized;
-        normalData = sums;
     }
 
     public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
@@ -202,12 +163,6 @@ public struct CombineInstance
 public class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-
-    public Mesh mesh
-    {
-        get => sharedMesh;
-        set => sharedMesh = value;
-    }
 }
 
 public class Renderer : Component
@@ -229,28 +184,6 @@ public class Renderer : Component
         get => (Material[])materialList.Clone();
         set => materialList = value == null ? new Material[0] : (Material[])value.Clone();
     }
-
-    public Material material
-    {
-        get => sharedMaterial;
-        set => sharedMaterial = value;
-    }
-
-    public Material[] materials
-    {
-        get => sharedMaterials;
-        set => sharedMaterials = value;
-    }
-
-    // World box around the drawn mesh, or an empty box at the object's position.
-    public Bounds bounds
-    {
-        get
-        {
-            Mesh mesh = this is SkinnedMeshRenderer skinned ? skinned.sharedMesh : GetComponent<MeshFilter>()?.sharedMesh;
-            return mesh ? mesh.bounds.Transformed(transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
-        }
-    }
 }
 
 public class MeshRenderer : Renderer
@@ -259,7 +192,6 @@ public class MeshRenderer : Renderer
 
 public class SkinnedMeshRenderer : Renderer
 {
-    public Mesh sharedMesh { get; set; }
 }
 
 public class LineRenderer : Renderer
@@ -270,7 +202,6 @@ public class LineRenderer : Renderer
     public bool loop { get; set; }
     public float startWidth { get; set; } = 1f;
     public float endWidth { get; set; } = 1f;
-    public float widthMultiplier { get; set; } = 1f;
     public Color startColor { get; set; } = Color.white;
     public Color endColor { get; set; } = Color.white;
 
@@ -280,22 +211,7 @@ public class LineRenderer : Renderer
         set => Array.Resize(ref points, Math.Max(value, 0));
     }
 
-    public void SetPosition(int index, Vector3 position)
-    {
-        if (index < 0 || index >= points.Length) Debug.LogError("LineRenderer.SetPosition index " + index + " out of bounds.");
-        else points[index] = position;
-    }
-
-    public Vector3 GetPosition(int index) => points[index];
-
     public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
-
-    public int GetPositions(Vector3[] positions)
-    {
-        int count = Math.Min(positions.Length, points.Length);
-        Array.Copy(points, positions, count);
-        return count;
-    }
 }
 
 public sealed class Shader : Object
@@ -334,13 +250,6 @@ public class Material : Object
         if (HasProperty("_Color")) colors["_Color"] = Color.white;
     }
 
-    public Material(Material source)
-    {
-        name = source.name;
-        shader = source.shader;
-        CopyProperties(source);
-    }
-
     public Shader shader { get; set; }
 
     public Color color
@@ -357,7 +266,6 @@ public class Material : Object
 
     public bool HasProperty(string name) => shader is not null && shader.propertyNames.Contains(name);
     public void SetFloat(string name, float value) => floats[name] = value;
-    public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
     public void SetColor(string name, Color value) => colors[name] = value;
     public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : Color.clear;
     public void SetTexture(string name, Texture value) => textures[name] = value;
@@ -387,10 +295,6 @@ public class Texture : Object
 
 public class Texture2D : Texture
 {
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-    {
-    }
-
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
         this.width = width;
@@ -401,8 +305,6 @@ public class Texture2D : Texture
 public static class ImageConversion
 {
     static readonly byte[] pngSignature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
-
-    public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
     // Reads only the PNG header: the size comes from IHDR; no pixels are decoded.
     public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
@@ -427,24 +329,6 @@ public sealed class Sprite : Object
 {
 }
 
-public class Camera : Behaviour
-{
-    // The first enabled camera on an active object tagged "MainCamera".
-    public static Camera main
-    {
-        get
-        {
-            foreach (GameObject gameObject in Engine.GameObjects.Items)
-            {
-                if (gameObject is null || !gameObject.CompareTag("MainCamera") || !gameObject.activeInHierarchy) continue;
-                Camera camera = gameObject.GetComponent<Camera>();
-                if (camera is not null && camera.enabled) return camera;
-            }
-            return null;
-        }
-    }
-}
-
 public sealed class ParticleSystem : Component
 {
     bool emissionEnabled = true;
@@ -454,10 +338,6 @@ public sealed class ParticleSystem : Component
     public int particleCount => count;
     public bool isPlaying { get; private set; } = true;
     public EmissionModule emission => new EmissionModule(this);
-
-    public void Play() => isPlaying = true;
-    public void Stop() => isPlaying = false;
-    public void Clear() => Clear(true);
 
     public void Clear(bool withChildren)
     {
@@ -488,12 +368,6 @@ public sealed class ParticleSystem : Component
         {
             get => system.emissionEnabled;
             set => system.emissionEnabled = value;
-        }
-
-        public float rateOverTimeMultiplier
-        {
-            get => system.rateOverTime;
-            set => system.rateOverTime = value;
         }
     }
 }

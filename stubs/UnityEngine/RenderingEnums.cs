@@ -10,7 +10,5 @@ public enum IndexFormat
 public enum ShadowCastingMode
 {
     Off,
-    On,
-    TwoSided,
-    ShadowsOnly
+    On
 }

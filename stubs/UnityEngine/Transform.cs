@@ -32,11 +32,7 @@ public class Transform : Component, IEnumerable
         }
     }
 
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-
-    public void SetParent(Transform parent) => SetParent(parent, true);
 
     public void SetParent(Transform parent, bool worldPositionStays)
     {
@@ -131,12 +127,6 @@ public class Transform : Component, IEnumerable
         set => rotation = Quaternion.Euler(value);
     }
 
-    public Vector3 localEulerAngles
-    {
-        get => localRotationValue.eulerAngles;
-        set => localRotation = Quaternion.Euler(value);
-    }
-
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 up => rotation * Vector3.up;
     public Vector3 right => rotation * Vector3.right;
@@ -160,9 +150,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
     public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-    public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
     public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
     // Moves this transform under parent without keeping the pose or waking anything.

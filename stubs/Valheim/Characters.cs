@@ -136,7 +136,7 @@ public class Player : Humanoid
 
 public static class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 
     /// <summary>Every message shown, oldest first.</summary>
     public static readonly List<string> s_shown = new List<string>();

@@ -30,7 +30,6 @@ public class GameCamera : MonoBehaviour
 
 public class EnvSetup
 {
-    public string m_name = "";
     public bool m_isWet;
     public GameObject[] m_psystems;
     public bool m_psystemsOutsideOnly;

@@ -15,23 +15,15 @@ public class Piece : MonoBehaviour
     public bool m_noClipping;
     public bool m_canRotate = true;
     ZNetView m_nview;
-    long m_creator;
     bool m_invalidPlacementHighlight;
 
-    void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview && m_nview.IsValid()) m_creator = m_nview.GetZDO().GetLong("creator");
-    }
+    void Awake() => m_nview = GetComponent<ZNetView>();
 
     public void SetCreator(long uid)
     {
-        if (!m_nview || !m_nview.IsOwner()) return;
-        m_creator = uid;
-        m_nview.GetZDO().Set("creator", uid);
+        if (m_nview && m_nview.IsOwner()) m_nview.GetZDO().Set("creator", uid);
     }
 
-    public long GetCreator() => m_creator;
     public bool IsPlacementHighlightedInvalid() => m_invalidPlacementHighlight;
     public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
 }
@@ -75,7 +67,6 @@ public class Ship : MonoBehaviour
     public float m_upsideDownDmg = 20f;
     Speed m_speed = Speed.Stop;
 
-    public Speed GetSpeedSetting() => m_speed;
     public bool IsSailUp() => m_speed == Speed.Half || m_speed == Speed.Full;
 
     /// <summary>Forward raises the sail a step (Back, Stop, Slow, Half, Full), backward lowers it.</summary>
@@ -141,7 +132,7 @@ static class VanillaPrefabs
         body.maxAngularVelocity = 2f;
         body.angularDamping = 0.1f;
         body.linearDamping = 0.05f;
-        ship.AddComponent<ZNetView>().m_persistent = true;
+        ship.AddComponent<ZNetView>();
         ship.AddComponent<Piece>().m_name = "Drakkar";
         ship.AddComponent<WearNTear>().m_health = 1000f;
         var visual = Part("visual", ship.transform, Vector3.up);
@@ -168,7 +159,7 @@ static class VanillaPrefabs
     {
         var bench = Part("piece_workbench", assets, Vector3.zero);
         bench.layer = LayerMask.NameToLayer("piece");
-        bench.AddComponent<ZNetView>().m_persistent = true;
+        bench.AddComponent<ZNetView>();
         var piece = bench.AddComponent<Piece>();
         piece.m_name = "Workbench";
         piece.m_groundPiece = true;

@@ -60,7 +60,6 @@ public class ZDO
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => Get(name, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
 
@@ -85,7 +84,6 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
-    public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
     public List<ZDO> GetAllZDOs() => m_objectsByID.Values.ToList();
 }
 
@@ -94,7 +92,6 @@ public class ZNetView : MonoBehaviour
     /// <summary>Set while a placement ghost is made: its view gets no ZDO and is marked as a ghost.</summary>
     public static bool m_forceDisableInit;
     internal static ZDO m_initZDO;
-    public bool m_persistent;
     ZDO m_zdo;
     bool m_ghost;
 
@@ -174,14 +171,6 @@ public class ZNetScene : MonoBehaviour
     {
         var zdo = ZDOMan.instance.GetZDO(id);
         return zdo != null && m_instances.TryGetValue(zdo, out var view) && view ? view.gameObject : null;
-    }
-
-    /// <summary>Destroys a networked object together with its ZDO, so no world load brings it back.</summary>
-    public void Destroy(GameObject go)
-    {
-        var view = go.GetComponent<ZNetView>();
-        if (view && view.IsValid()) ZDOMan.instance.DestroyZDO(view.GetZDO());
-        Object.Destroy(go);
     }
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;

@@ -59,7 +59,7 @@ namespace ValheimRAFT
             var prefab = new GameObject(name);
             prefab.transform.SetParent(assets, false);
             prefab.layer = LayerMask.NameToLayer(layer);
-            prefab.AddComponent<ZNetView>().m_persistent = true;
+            prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Piece>().m_name = title;
             prefab.AddComponent<WearNTear>();
             return prefab;
