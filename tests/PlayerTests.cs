@@ -92,6 +92,10 @@ public class PlayerTests
         Aim(player, Vector3.zero, new Vector3(0f, -1f, 1.732f));
         Assert.NotNull(Ray(player, true)[3]);
         Assert.Equal(8f, Game.Get<float>(player, "m_maxPlaceDistance"));
+        // 8.4 m up, the floor is 83 m from the camera and 79 m from the eyes: past reach + 2, but
+        // within reach + camera distance + 2.
+        Aim(player, new Vector3(0f, 8.4f, 0f), new Vector3(0f, -1f, 1.732f));
+        Ray(player, true);
 
         player.SetSelectedPiece(Bench);
         Game.Set(player, "m_maxPlaceDistance", 200f);

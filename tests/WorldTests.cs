@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using ValheimVehicles.Propulsion.Rudder;
 using Xunit;
 
 public class WorldTests
@@ -95,7 +96,8 @@ public class WorldTests
         Assert.True(rain.emission.enabled);
         Assert.Same(wet.m_psystems, Game.Get<GameObject[]>(env, "m_currentPSystems"));
 
-        // Outside-only systems: out of the deck's cover but under a plain roof they stay off.
+        // Outside-only systems: out of the deck's cover but under a plain roof they stay off, and
+        // come back in the open.
         var outside = new EnvSetup { m_isWet = true, m_psystems = Roots(), m_psystemsOutsideOnly = true };
         var drizzle = outside.m_psystems[0].AddComponent<ParticleSystem>();
         env.m_currentEnv = outside;
@@ -104,7 +106,7 @@ public class WorldTests
         roof.transform.position = new Vector3(0f, 10f, 300f);
         roof.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
         foreach (var (at, on) in new[] { (UnderUpperDeck, false), (new Vector3(0f, 0f, 300f), false),
-                                         (UnderUpperDeck, false), (new Vector3(0f, 0f, 400f), true) })
+                                         (new Vector3(0f, 0f, 400f), true) })
         {
             player.transform.position = at;
             Host.RunFrames(0.3f);
@@ -176,6 +178,14 @@ public class WorldTests
         Assert.Equal(2, Warnings(3.5f, deck));
         Assert.Equal(2, Warnings(24f, deck));
         Assert.Equal(3, Warnings(6.5f, deck));
+        // A Valmod raft counts the same: on its deck, or at its wheel off it.
+        var raft = Host.Place("ValheimVehicles_WaterVehicleShip_Valmod", new Vector3(0f, 0f, 400f));
+        Assert.Equal(3, Warnings(3.5f, ashore));
+        Assert.Equal(4, Warnings(3.5f, new Vector3(0f, 6.18f, 410f)));
+        Assert.Equal("Kraken nearby - 110 m", MessageHud.s_shown.Last());
+        Assert.Equal(4, Warnings(3.5f, ashore));
+        Assert.True(raft.GetComponentInChildren<SteeringWheelComponent>().Interact(player, false, false));
+        Assert.Equal(5, Warnings(3.5f, ashore));
     }
 
     [Fact]

@@ -54,16 +54,21 @@ public class EnvMan : MonoBehaviour
     }
 
     /// <summary>On a change of weather the old particle roots go off and the new ones come on;
-    /// outside-only ones stay silent while the player is in shelter.</summary>
+    /// outside-only ones follow the player's shelter on every call, silent while in shelter.</summary>
     void SetEnv(EnvSetup env, float dt)
     {
-        if (ReferenceEquals(m_currentPSystems, env.m_psystems)) return;
+        var player = Player.m_localPlayer;
+        if (ReferenceEquals(m_currentPSystems, env.m_psystems))
+        {
+            if (m_currentPSystems != null && env.m_psystemsOutsideOnly && player)
+                SetParticleArrayEnabled(m_currentPSystems, !player.InShelter());
+            return;
+        }
         if (m_currentPSystems != null)
             foreach (var root in m_currentPSystems) if (root) root.SetActive(false);
         m_currentPSystems = env.m_psystems;
         if (m_currentPSystems == null) return;
         foreach (var root in m_currentPSystems) if (root) root.SetActive(true);
-        var player = Player.m_localPlayer;
         SetParticleArrayEnabled(m_currentPSystems, !env.m_psystemsOutsideOnly || !player || !player.InShelter());
     }
 
