@@ -1013,7 +1013,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
 
     static void RegisterRaft(ZNetScene scene)
     {
-        if (scene.GetPrefab(RaftName)) return;
+        if (scene.GetPrefab(RaftName) || !storage) return;
         var vehicle = scene.GetPrefab(PrefabNames.WaterVehicleShip);
         var hull = scene.GetPrefab(PrefabNames.ShipHullCenterWoodPrefabName);
         var sourceMast = scene.GetPrefab(PrefabNames.Tier4RaftMastName);
@@ -1062,6 +1062,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             asset.CollisionLayout.Create(visualHull, wallLayer);
             for (int i = 0; i < asset.Meshes.Length; i++)
             {
+                if (asset.Meshes[i].name.Contains("COLLISION_")) continue;
                 var child = new GameObject(asset.Meshes[i].name);
                 child.transform.SetParent(visualHull, false);
                 child.AddComponent<MeshFilter>().sharedMesh = asset.Meshes[i];

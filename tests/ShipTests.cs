@@ -10,8 +10,8 @@ using Xunit;
 
 public class ShipTests
 {
-    static readonly string Bin = Path.Combine(Path.GetDirectoryName(typeof(RoyalFleet).Assembly.Location), "ValmodShip.bin");
-    static readonly string Json = Bin.Replace("ValmodShip.bin", "ValmodCollision.json");
+    internal static readonly string Bin = Path.Combine(Path.GetDirectoryName(typeof(RoyalFleet).Assembly.Location), "ValmodShip.bin");
+    internal static readonly string Json = Bin.Replace("ValmodShip.bin", "ValmodCollision.json");
     static readonly string[] Parts = { "deck_02", "deck_02_upper", "bort_coper_port", "bort_coper_starboard", "sail_aft", "sail_main", "sail_fore", "rope_main" };
 
     [Fact]
@@ -197,7 +197,7 @@ public class ShipTests
     }
 
     // The shipped model file with one more mesh, the tetrahedron of Shape("convex"), in the layout LoadAsset reads.
-    static byte[] WithMesh(string name, int material)
+    internal static byte[] WithMesh(string name, int material)
     {
         var (bin, writer, tetrahedron) = (File.ReadAllBytes(Bin), new BinaryWriter(new MemoryStream()), Shape("convex"));
         writer.Write(bin);
