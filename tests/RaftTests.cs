@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
@@ -37,22 +35,22 @@ public class RaftTests
         Assert.Contains("Build recipe registered: Hammer > Valmod, workbench", Game.LogSince(0));
         Game.NewWorld();
         Assert.Equal(stored, Registered());
-        Rebuild((storage, log) => Assert.DoesNotContain(storage.Find(Hull).GetComponentsInChildren<Transform>(true), t => t.name == "COLLISION_hull"),
+        Game.Rebuild(Names, log => Assert.DoesNotContain(Game.Storage.Find(Hull).GetComponentsInChildren<Transform>(true), t => t.name == "COLLISION_hull"),
             ShipTests.WithMesh("COLLISION_hull", 0));
     }
 
     [Fact]
     public void RaftRegistrationFailsCleanlyWithoutLayoutOrRaftPrefabs()
     {
-        Rebuild((storage, log) =>
+        Game.Rebuild(Names, log =>
         {
             Assert.Contains("Valmod optimized collision is required.", log);
-            Assert.False(ZNetScene.instance.GetPrefab(Raft) || storage.Find(Hull) || storage.Find(Mast) || storage.Find(Raft));
+            Assert.False(ZNetScene.instance.GetPrefab(Raft) || Game.Storage.Find(Hull) || Game.Storage.Find(Mast) || Game.Storage.Find(Raft));
         }, layout: false);
         var harmony = new Harmony("tests.raft");
         harmony.Patch(AccessTools.Method(typeof(ZNetScene), "Awake"),
             postfix: new HarmonyMethod(typeof(RaftTests), nameof(DropRaftVehicle)) { priority = Priority.Low });
-        try { Rebuild((storage, log) => Assert.Contains("ValmodRAFT: native vehicle/hull prefabs were not registered.", log)); }
+        try { Game.Rebuild(Names, log => Assert.Contains("ValmodRAFT: native vehicle/hull prefabs were not registered.", log)); }
         finally { harmony.UnpatchAll("tests.raft"); }
     }
 
@@ -181,39 +179,6 @@ public class RaftTests
 
     static void DropRaftVehicle(Dictionary<int, GameObject> ___m_namedPrefabs) =>
         ___m_namedPrefabs.Remove(PrefabNames.WaterVehicleShip.GetStableHashCode());
-
-    // Builds the raft prefabs again on a new world from the given model, with a layout that matches it or none,
-    // checks them, then puts back the files, the stored prefabs and the cached asset.
-    static void Rebuild(Action<Transform, string> check, byte[] bin = null, bool layout = true)
-    {
-        Game.NewWorld();
-        var storage = Game.GetStatic<GameObject>("storage").transform;
-        var stored = Names.Select(name => storage.Find(name).gameObject).ToArray();
-        var (asset, shipped, json) = (Game.GetStatic<object>("cachedValmodAsset"), File.ReadAllBytes(ShipTests.Bin), File.ReadAllText(ShipTests.Json));
-        try
-        {
-            foreach (var prefab in stored) prefab.name += " kept";
-            Game.SetStatic("cachedValmodAsset", null);
-            File.WriteAllBytes(ShipTests.Bin, bin ?? shipped);
-            File.WriteAllText(ShipTests.Json, json.Replace(Sha(shipped), Sha(bin ?? shipped)));
-            if (!layout) File.Delete(ShipTests.Json);
-            int mark = Game.Mark;
-            Game.NewWorld();
-            check(storage, Game.LogSince(mark));
-        }
-        finally
-        {
-            File.WriteAllBytes(ShipTests.Bin, shipped);
-            File.WriteAllText(ShipTests.Json, json);
-            foreach (var name in Names) if (storage.Find(name) is { } built) UnityEngine.Object.Destroy(built.gameObject);
-            Engine.FlushDestroyed();
-            foreach (var prefab in stored) prefab.name = prefab.name.Replace(" kept", "");
-            Game.SetStatic("cachedValmodAsset", asset);
-            Game.NewWorld();
-        }
-    }
-
-    static string Sha(byte[] file) => Convert.ToHexString(SHA256.HashData(file)).ToLowerInvariant();
 
     static VehicleManager Place(string prefab, float x = 40f) =>
         Host.Place(prefab, new Vector3(x, 0f, 0f)).GetComponent<VehicleManager>();

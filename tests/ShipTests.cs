@@ -10,8 +10,6 @@ using Xunit;
 
 public class ShipTests
 {
-    internal static readonly string Bin = Path.Combine(Path.GetDirectoryName(typeof(RoyalFleet).Assembly.Location), "ValmodShip.bin");
-    internal static readonly string Json = Bin.Replace("ValmodShip.bin", "ValmodCollision.json");
     static readonly string[] Parts = { "deck_02", "deck_02_upper", "bort_coper_port", "bort_coper_starboard", "sail_aft", "sail_main", "sail_fore", "rope_main" };
 
     [Fact]
@@ -43,7 +41,7 @@ public class ShipTests
         Game.NewWorld();
         int mark = Game.Mark;
         Game.NewWorld();
-        Assert.Same(Storage.Find("ValmodShip").gameObject, ZNetScene.instance.GetPrefab("ValmodShip"));
+        Assert.Same(Game.Storage.Find("ValmodShip").gameObject, ZNetScene.instance.GetPrefab("ValmodShip"));
         Assert.Single(ZNetScene.instance.m_prefabs, p => p.name == "ValmodShip");
         Assert.DoesNotContain("Registered ValmodShip", Game.LogSince(mark));
         var harmony = new Harmony("tests.ship.nodrakkar");
@@ -63,7 +61,7 @@ public class ShipTests
     [Fact]
     public void BrokenModelFileLeavesNoShipAndTheWorldGoesOn()
     {
-        var notPng = File.ReadAllBytes(Bin);
+        var notPng = File.ReadAllBytes(Game.Bin);
         notPng[8] = 0;
         foreach (var (bin, error) in new[] { (notPng, "texture could not be decoded"), (WithMesh("plank", 7), "IndexOutOfRangeException") })
             Rebuild((ship, log) =>
@@ -71,7 +69,7 @@ public class ShipTests
                 Assert.Contains(error, log);
                 Assert.Null(ship);
                 Assert.Null(ZNetScene.instance.GetPrefab("ValmodShip"));
-                Assert.DoesNotContain(Storage.GetComponentsInChildren<Transform>(true), t => t.name == "Failed ship prefab");
+                Assert.DoesNotContain(Game.Storage.GetComponentsInChildren<Transform>(true), t => t.name == "Failed ship prefab");
                 Assert.NotNull(ZNetScene.instance.GetPrefab("ValheimVehicles_WaterVehicleShip_Valmod"));
             }, bin, layout: false);
     }
@@ -163,43 +161,18 @@ public class ShipTests
         var batch = Game.Child(ship, "Valmod").transform.Find("Valmod render batch 1");
         Assert.Equal(16, batch.GetComponent<MeshFilter>().sharedMesh.vertexCount);
         Assert.Equal("False False False False True True True True", string.Join(" ", Parts.Select(name => Game.Child(ship, name).GetComponent<MeshRenderer>().enabled)));
-        var before = Storage.Find("ValmodShip (kept)/Valmod/Valmod render batch 1");
+        var before = Game.Storage.Find("ValmodShip (kept)/Valmod/Valmod render batch 1");
         Assert.Same(before.GetComponent<MeshFilter>().sharedMesh, batch.GetComponent<MeshFilter>().sharedMesh);
     }, keepAsset: true);
 
-    static Transform Storage => Game.GetStatic<GameObject>("storage").transform;
-
-    // Builds the ship again on a new world as asked, checks it, then puts back the files, stored prefab and cached asset.
-    static void Rebuild(Action<GameObject, string> check, byte[] bin = null, bool layout = true, bool keepAsset = false)
-    {
-        Game.NewWorld();
-        var (original, asset, shipped, json) = (Storage.Find("ValmodShip"), Game.GetStatic<object>("cachedValmodAsset"), File.ReadAllBytes(Bin), File.ReadAllBytes(Json));
-        original.name = "ValmodShip (kept)";
-        if (!keepAsset) Game.SetStatic("cachedValmodAsset", null);
-        try
-        {
-            if (bin != null) File.WriteAllBytes(Bin, bin);
-            if (!layout) File.Delete(Json);
-            int mark = Game.Mark;
-            Game.NewWorld();
-            check(Storage.Find("ValmodShip")?.gameObject, Game.LogSince(mark));
-        }
-        finally
-        {
-            File.WriteAllBytes(Bin, shipped);
-            File.WriteAllBytes(Json, json);
-            if (Storage.Find("ValmodShip") is { } rebuilt) UnityEngine.Object.Destroy(rebuilt.gameObject);
-            Engine.FlushDestroyed();
-            original.name = "ValmodShip";
-            Game.SetStatic("cachedValmodAsset", asset);
-            Game.NewWorld();
-        }
-    }
+    // Builds the ship again on a new world as asked and checks it.
+    static void Rebuild(Action<GameObject, string> check, byte[] bin = null, bool layout = true, bool keepAsset = false) =>
+        Game.Rebuild(new[] { "ValmodShip" }, log => check(Game.Storage.Find("ValmodShip")?.gameObject, log), bin, layout, keepAsset);
 
     // The shipped model file with one more mesh, the tetrahedron of Shape("convex"), in the layout LoadAsset reads.
     internal static byte[] WithMesh(string name, int material)
     {
-        var (bin, writer, tetrahedron) = (File.ReadAllBytes(Bin), new BinaryWriter(new MemoryStream()), Shape("convex"));
+        var (bin, writer, tetrahedron) = (File.ReadAllBytes(Game.Bin), new BinaryWriter(new MemoryStream()), Shape("convex"));
         writer.Write(bin);
         writer.Write(name.Length);
         writer.Write(name.ToCharArray());
