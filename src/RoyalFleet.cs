@@ -173,12 +173,12 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
 
     static void DrivingCamera(GameCamera __instance)
     {
-        var controlled = Player.m_localPlayer;
-        var controlledShip = controlled ? controlled.GetControlledShip() : null;
+        var player = Player.m_localPlayer;
+        var controlledShip = player ? player.GetControlledShip() : null;
         Transform ship = controlledShip && controlledShip.name.StartsWith("ValmodShip", StringComparison.Ordinal)
                        ? controlledShip.transform : null;
-        var doodad = controlled
-            ? controlled.GetDoodadController() as SteeringWheelComponent : null;
+        var doodad = player
+            ? player.GetDoodadController() as SteeringWheelComponent : null;
         // A RAFT steering wheel also counts when its vehicle is the Valmod raft; then the orbit
         // follows the wheel's controls transform.
         if (!ship && doodad && doodad.Controls && doodad.Controls.Manager
@@ -186,7 +186,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             ship = doodad.Controls.transform;
         // Clearing the ship makes the next session start from a fresh orbit.
         if (!ship) { cameraShip = null; return; }
-        var look = controlled.GetLookDir().normalized;
+        var look = player.GetLookDir().normalized;
         float lookYaw = Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg;
         float lookPitch = -Mathf.Asin(Mathf.Clamp(look.y, -1f, 1f)) * Mathf.Rad2Deg;
         // A new or changed ship resets the orbit behind the ship at a 65° pitch, and the look
@@ -222,13 +222,13 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
         RegisterRaft(__instance);
     }
 
-    static void Register(ZNetScene scene, string PrefabName, string title,
+    static void Register(ZNetScene scene, string prefabName, string title,
                          float deckHeight, float length)
     {
         // Deck anchor for the helm and attach point. With deckHeight 8.56 it is 9.31 m up and
         // 17.328 m aft of the origin.
         var deckAnchor = new Vector3(0f, deckHeight + 0.75f, -17.328f);
-        if (scene.m_prefabs.Any(p => p && p.name == PrefabName)) return;
+        if (scene.m_prefabs.Any(p => p && p.name == prefabName)) return;
         var longship = scene.GetPrefab("VikingShip_Ashlands");
         if (!longship)
         {
@@ -249,7 +249,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             }
             // After a scene reload the stored prefab is registered with the new ZNetScene instead
             // of being built again.
-            var existing = storage.transform.Find(PrefabName);
+            var existing = storage.transform.Find(prefabName);
             if (existing)
             {
                 scene.m_prefabs.Add(existing.gameObject);
@@ -257,19 +257,19 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
                     AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
                 // ZNetScene finds prefabs by the stable hash of their name, so the dictionary
                 // entry is needed as well as the list entry.
-                names[PrefabName.GetStableHashCode()] = existing.gameObject;
+                names[prefabName.GetStableHashCode()] = existing.gameObject;
                 return;
             }
             var sourceBody = longship.GetComponent<Rigidbody>();
             if (!sourceBody) throw new InvalidOperationException("Drakkar Rigidbody is unavailable.");
-            var origin = sourceBody.centerOfMass;
+            var centerOfMass = sourceBody.centerOfMass;
             var origInertia = sourceBody.inertiaTensor;
             var origRot = sourceBody.inertiaTensorRotation;
             // The asset loads before cloning, so a missing or broken file fails before any clone
             // exists.
-            var customAsset = LoadAsset(longship, PrefabName);
+            var customAsset = LoadAsset(longship, prefabName);
             ship = UnityEngine.Object.Instantiate(longship, storage.transform, false);
-            ship.name = PrefabName;
+            ship.name = prefabName;
             var shipComponent = ship.GetComponent<Ship>();
             var originalSteering = shipComponent.GetComponentInChildren<ShipControlls>(true);
             if (!originalSteering || originalSteering.transform == shipComponent.transform
@@ -321,7 +321,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
                 else if (!externalCollisionLayout && (child.name.StartsWith("bort_coper") || child.name.StartsWith("z_bort_")
                     || child.name.StartsWith("bort_inside") || child.name.StartsWith("bort_inner_sm")
                         || child.name.StartsWith("board_wood_s")
-                        || (PrefabName == "HMSAgamemnon" && child.name.StartsWith("bort_inner_sm"))))
+                        || (prefabName == "HMSAgamemnon" && child.name.StartsWith("bort_inner_sm"))))
                     FitCollision(child.transform, customAsset.Meshes[i], ownerLayer);
                 child.AddComponent<MeshFilter>().sharedMesh = customAsset.Meshes[i];
                 var visual = child.AddComponent<MeshRenderer>();
@@ -337,7 +337,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             // Unity recomputes the centre of mass and inertia when colliders are added unless they
             // are set explicitly. These lines pin the source's values and scale only pitch and
             // roll inertia (x and z) by two.
-            body.centerOfMass = origin;
+            body.centerOfMass = centerOfMass;
             body.inertiaTensorRotation = origRot;
             body.inertiaTensor = new Vector3(origInertia.x * 2f, origInertia.y, origInertia.z * 2f);
             body.angularDamping = sourceBody.angularDamping;
@@ -380,11 +380,11 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             // centre is 5.28 m up.
             occupancy.center = new Vector3(0f, deckHeight * 0.5f + 1f, 0f);
             occupancy.size = new Vector3(22f, deckHeight + 8f, length + 8f);
-            var port = ship.GetComponent<Piece>();
-            if (port)
+            var piece = ship.GetComponent<Piece>();
+            if (piece)
             {
-                port.m_name = title;
-                port.m_description = "A square-rigged sailing ship of the Royal Navy.";
+                piece.m_name = title;
+                piece.m_description = "A square-rigged sailing ship of the Royal Navy.";
             }
             // Disable vanilla water impact and upside-down damage.
             shipComponent.m_waterImpactDamage = 0f;
@@ -401,8 +401,8 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             scene.m_prefabs.Add(ship);
             var namedPrefabs = (System.Collections.Generic.Dictionary<int, GameObject>)
                 AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
-            namedPrefabs[PrefabName.GetStableHashCode()] = ship;
-            plugin.Logger.LogInfo("Registered " + PrefabName + (customAsset.CollisionLayout != null
+            namedPrefabs[prefabName.GetStableHashCode()] = ship;
+            plugin.Logger.LogInfo("Registered " + prefabName + (customAsset.CollisionLayout != null
                 ? " with " + customAsset.CollisionLayout.Shapes.Length + " offline collision shapes; vanilla Drakkar handling." : "."));
         }
         catch (Exception exception)
@@ -587,13 +587,13 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             asset.Materials = new Material[reader.ReadInt32()];
             for (int i = 0; i < asset.Materials.Length; i++)
             {
-                int texture = reader.ReadInt32();
+                int textureIndex = reader.ReadInt32();
                 var material = new Material(shader);
                 var color = new Color(reader.ReadSingle(), reader.ReadSingle(),
                                       reader.ReadSingle(), reader.ReadSingle());
                 material.color = color;
                 // A negative texture index means the material uses its colour only.
-                if (texture >= 0) material.mainTexture = textures[texture];
+                if (textureIndex >= 0) material.mainTexture = textures[textureIndex];
                 material.SetFloat("_Glossiness", 0.13f);
                 if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", 0f);
                 // Turns off back-face culling where the shader supports it.

@@ -106,7 +106,7 @@ public sealed class ValmodCollisionProbe : MonoBehaviour
                 return;
             }
             // Reported relative to the probe's own transform, not the hit mesh's.
-            Vector3 local2 = owner.transform.InverseTransformPoint(bestPoint);
+            Vector3 probePoint = owner.transform.InverseTransformPoint(bestPoint);
             int total = 0, active = 0;
             // Inactive children are included, so total counts disabled colliders too.
             foreach (Collider collider in owner.GetComponentsInChildren<Collider>(true))
@@ -118,7 +118,7 @@ public sealed class ValmodCollisionProbe : MonoBehaviour
             // surface.
             Collider physicsHit = Physics.Raycast(ray, out RaycastHit hit, best + 0.25f, LayerMask.GetMask("piece", "vehicle"), QueryTriggerInteraction.Ignore) ? hit.collider : null;
             string physicsText = physicsHit ? physicsHit.name + " at " + hit.distance.ToString("F2", CultureInfo.InvariantCulture) + " m" : "NONE";
-            string text = string.Format(CultureInfo.InvariantCulture, "({0:F3}, {1:F3}, {2:F3})", local2.x, local2.y, local2.z);
+            string text = string.Format(CultureInfo.InvariantCulture, "({0:F3}, {1:F3}, {2:F3})", probePoint.x, probePoint.y, probePoint.z);
             string report = "Collision probe: " + bestMesh.name + " local=" + text + " activeColliders=" + active + "/" + total + " physicsHit=" + physicsText;
             RoyalFleet.ReportRaft(report);
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, bestMesh.name + " " + text + " - saved to log");

@@ -40,7 +40,7 @@ public sealed class ValmodSailVisibility : MonoBehaviour
     void LateUpdate()
     {
         // True while the local player steers this ship; the sails are then disabled.
-        bool show = Player.m_localPlayer &&
+        bool hide = Player.m_localPlayer &&
             Player.m_localPlayer.GetControlledShip() == ship;
         // Furled sails keep 6% of their height rather than collapsing to zero scale.
         float target = ship && ship.IsSailUp() ? 1f : 0.06f;
@@ -66,10 +66,10 @@ public sealed class ValmodSailVisibility : MonoBehaviour
         }
         // Renderer state is changed only when steering starts or stops. The hidden flag mirrors
         // the last applied value.
-        if (show == hidden) return;
+        if (hide == hidden) return;
         foreach (Renderer sail in sails)
-            if (sail) sail.enabled = !show;
-        hidden = show;
+            if (sail) sail.enabled = !hide;
+        hidden = hide;
     }
     /// <summary>
     /// A disabled component must not leave the sails invisible. Furl scale is not reset here.

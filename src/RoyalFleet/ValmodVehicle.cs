@@ -38,8 +38,8 @@ using System.Collections;
             if (!view.IsOwner()) yield break;
             // The configured flag separates first assembly from a reload, so the name and anchor
             // are set only once.
-            bool metaReplay = view.GetZDO().GetBool("valmod_raft_configured", false);
-            if (!metaReplay) manager.VehicleName = "Valmod";
+            bool configured = view.GetZDO().GetBool("valmod_raft_configured", false);
+            if (!configured) manager.VehicleName = "Valmod";
             for (int i = 0; i < Keys.Length; i++)
             {
                 ZDOID storedId = view.GetZDO().GetZDOID(Keys[i]);
@@ -90,18 +90,18 @@ using System.Collections;
             }
             // Tuning level below 1 means not yet applied; setting it to 1 makes this run once per
             // vehicle.
-            bool rafttuning = view.GetZDO().GetInt("valmod_raft_tuning", 0) < 1;
-            if (!metaReplay || rafttuning)
+            bool tuningPending = view.GetZDO().GetInt("valmod_raft_tuning", 0) < 1;
+            if (!configured || tuningPending)
             {
                 manager.PiecesController.ResetSailCachedValues();
                 manager.PiecesController.ForceRebuildBounds();
-                if (rafttuning)
+                if (tuningPending)
                 {
                     manager.VehicleConfigSync.Request_SyncFloatationMode(true, -1.5f);
                     view.GetZDO().Set("valmod_raft_tuning", 1);
                     RoyalFleet.ReportRaft("ValmodRAFT tuning applied: raised flotation reference, 9000 hull weight, slower helm.");
                 }
-                if (!metaReplay) manager.MovementController.SendSetAnchor(AnchorState.Recovered);
+                if (!configured) manager.MovementController.SendSetAnchor(AnchorState.Recovered);
                 view.GetZDO().Set("valmod_raft_configured", true);
                 RoyalFleet.ReportRaft("ValmodRAFT assembled: optimized hull, native helm and three tier-four sail units.");
             }
