@@ -19,7 +19,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
     internal const string RaftName = "ValheimVehicles_WaterVehicleShip_Valmod";
     internal const string RaftHullName = "ValmodRAFTHull";
     internal static readonly string RaftMastName = PrefabNames.Tier4RaftMastName + "_Valmod";
-    internal static readonly int RaftHullHash = "ValmodRAFTHull".GetStableHashCode();
+    internal static readonly int RaftHullHash = RaftHullName.GetStableHashCode();
     static RoyalFleet plugin;
     static GameObject storage;
     static Transform cameraShip;
@@ -123,7 +123,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
     {
         var attachment = __instance.GetComponent<OdinDeckAttachment>();
         // Attach runs only when a creator is set on the piece.
-        if ((bool)attachment) attachment.Attach();
+        if (attachment) attachment.Attach();
     }
 
     static void DeckRay(Player __instance, ref bool __result, ref Vector3 __0,
@@ -253,7 +253,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             if (existing)
             {
                 scene.m_prefabs.Add(existing.gameObject);
-                var names = (System.Collections.Generic.Dictionary<int, GameObject>)
+                var names = (Dictionary<int, GameObject>)
                     AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
                 // ZNetScene finds prefabs by the stable hash of their name, so the dictionary
                 // entry is needed as well as the list entry.
@@ -399,7 +399,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
                 condition.m_burnable = false;
             }
             scene.m_prefabs.Add(ship);
-            var namedPrefabs = (System.Collections.Generic.Dictionary<int, GameObject>)
+            var namedPrefabs = (Dictionary<int, GameObject>)
                 AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
             namedPrefabs[prefabName.GetStableHashCode()] = ship;
             plugin.Logger.LogInfo("Registered " + prefabName + (customAsset.CollisionLayout != null
@@ -449,10 +449,9 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
     /// point that lies exactly on the plane counts as inside for both sides. Empty input gives
     /// empty output.
     /// </summary>
-    static System.Collections.Generic.List<Vector3> Clip(
-        System.Collections.Generic.List<Vector3> input, float z, bool keepAbove)
+    static List<Vector3> Clip(List<Vector3> input, float z, bool keepAbove)
     {
-        var output = new System.Collections.Generic.List<Vector3>();
+        var output = new List<Vector3>();
         if (input.Count == 0) return output;
         var previous = input[input.Count - 1];
         foreach (var current in input)
@@ -474,8 +473,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
         // Doubled meshes pass only their first half here, so each face becomes a slab once and not
         // twice with opposite facing.
         var triangles = original.triangles.Take(doubleSided ? original.triangles.Length / 2 : original.triangles.Length).ToArray();
-        var sections = new System.Collections.Generic.Dictionary<Vector3Int,
-                       System.Collections.Generic.List<Vector3>>();
+        var sections = new Dictionary<Vector3Int, List<Vector3>>();
         for (int i = 0; i < triangles.Length; i += 3)
         {
             var a = vertices[triangles[i]]; var b = vertices[triangles[i + 1]]; var c = vertices[triangles[i + 2]];
@@ -486,7 +484,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             int lastBin = Mathf.FloorToInt(Mathf.Max(a.z, Mathf.Max(b.z, c.z)) / 3f);
             for (int bin = firstBin; bin <= lastBin; bin++)
             {
-                var outline = Clip(new System.Collections.Generic.List<Vector3>{a,b,c},
+                var outline = Clip(new List<Vector3>{a,b,c},
                     bin * 3f, true);
                 outline = Clip(outline, (bin + 1) * 3f, false);
                 // The section key is the z bin, then a 3 m x bin and a 1 m y bin taken from the
@@ -495,7 +493,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
                 var key = new Vector3Int(bin, Mathf.FloorToInt(centroid.x / 3f),
                                          Mathf.FloorToInt(centroid.y));
                 if (!sections.TryGetValue(key, out var data))
-                    sections[key] = data = new System.Collections.Generic.List<Vector3>();
+                    sections[key] = data = new List<Vector3>();
                 // Fan-triangulate the clipped polygon. Each triangle is stored twice: once as is,
                 // and once with reversed order and moved 0.012 m against its normal. The pair
                 // forms a thin slab, so the convex collider built from it has volume.
@@ -673,8 +671,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
         if (longshipPiece)
         {
             var source = longshipPiece.GetComponent<Piece>();
-            if (core.GetComponent<Piece>() is { } target && source)
-                target.m_icon = source.m_icon;
+            if (source) piece.m_icon = source.m_icon;
         }
         var config = new PieceConfig
         {
@@ -1022,7 +1019,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             plugin.Logger.LogError("ValmodRAFT: native vehicle/hull prefabs were not registered.");
             return;
         }
-        var names = (System.Collections.Generic.Dictionary<int, GameObject>)
+        var names = (Dictionary<int, GameObject>)
             AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
         var existingVehicle = storage.transform.Find(RaftName);
         var existingHull = storage.transform.Find(RaftHullName);
@@ -1107,7 +1104,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
         }
     }
 
-    static void AddRaftPrefab(ZNetScene scene, System.Collections.Generic.Dictionary<int, GameObject> names, GameObject prefab)
+    static void AddRaftPrefab(ZNetScene scene, Dictionary<int, GameObject> names, GameObject prefab)
     {
         // Each step checks first, so registering again after a scene reload adds no duplicates.
         if (!PrefabManager.Instance.GetPrefab(prefab.name))
@@ -1124,18 +1121,15 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
         plugin.Logger.LogInfo(message);
     }
 
-    static readonly System.Collections.Generic.Dictionary<string, Mesh> renderBatchMeshes = new
-        System.Collections.Generic.Dictionary<string, Mesh>();
+    static readonly Dictionary<string, Mesh> renderBatchMeshes = new Dictionary<string, Mesh>();
 
     static void BatchStaticVisuals(Transform visual)
     {
         // Merge renderers that share material and shadow settings into one mesh.
         // Sail renderers stay separate.
-        var groups = new System.Collections.Generic.Dictionary<string,
-            System.Collections.Generic.List<MeshRenderer>>();
-        foreach (var candidate in visual.GetComponentsInChildren<MeshRenderer>(true))
+        var groups = new Dictionary<string, List<MeshRenderer>>();
+        foreach (var renderer in visual.GetComponentsInChildren<MeshRenderer>(true))
         {
-            var renderer = candidate;
             if (!renderer.enabled || renderer.name.StartsWith("sail_", StringComparison.OrdinalIgnoreCase))
                 continue;
             var filter = renderer.GetComponent<MeshFilter>();
@@ -1145,7 +1139,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             string key = renderer.sharedMaterial.GetInstanceID() + ":" +
                          (int)renderer.shadowCastingMode + ":" + renderer.receiveShadows;
             if (!groups.TryGetValue(key, out var group)) groups[key] =
-                group = new System.Collections.Generic.List<MeshRenderer>();
+                group = new List<MeshRenderer>();
             group.Add(renderer);
         }
         int totalRenderers = 0;
@@ -1206,7 +1200,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
         // A deck within 8 m above, then a deck of the same ship within 3 m below along the ship's
         // own down axis, so a heeling ship is still measured against its own deck.
         return FindShipSurface(point + Vector3.up * .05f, Vector3.up, 8f, null, true,
-            out var roof, out var roofShip) && FindShipSurface(point,
+            out _, out var roofShip) && FindShipSurface(point,
             -roofShip.transform.up, 3f, roofShip, true, out _, out _);
     }
 
@@ -1234,7 +1228,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
             {
                 hiddenRainRoots = __0.m_psystems;
                 setWeatherParticles.Invoke(__instance, new object[] { hiddenRainRoots, false });
-                var systems = new System.Collections.Generic.List<ParticleSystem>();
+                var systems = new List<ParticleSystem>();
                 foreach (var root in hiddenRainRoots)
                     if (root) systems.AddRange(root.GetComponentsInChildren<ParticleSystem>(true));
                 hiddenRainSystems = systems.ToArray();
@@ -1326,7 +1320,7 @@ public sealed partial class RoyalFleet : BaseUnityPlugin
 
         // Require a Valmod deck above the point and one of the same ship below it.
         if (!FindShipSurface(__0 + Vector3.up * .05f, Vector3.up, 8f, null, true,
-                             out var roof, out var ship)) return;
+                             out _, out var ship)) return;
         if (!FindShipSurface(__0, -ship.transform.up, 3f, ship,
                              true, out var deck, out _)) return;
 

@@ -40,7 +40,7 @@ public sealed class ValmodCollisionProbe : MonoBehaviour
         float invD = 1f / d;
         Vector3 ap = ray.origin - a;
         float u = Vector3.Dot(ap, p) * invD;
-        if (u < 0f | u > 1f) return false;
+        if (u < 0f || u > 1f) return false;
         Vector3 q = Vector3.Cross(ap, ab);
         float v = Vector3.Dot(ray.direction, q) * invD;
         if (v < 0f || u + v > 1f) return false;

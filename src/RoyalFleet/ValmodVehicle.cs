@@ -55,7 +55,7 @@ using System.Collections;
                     }
                     continue;
                 }
-                string prefabName = i == 0 ? "ValmodRAFTHull" : i == 1 ? PrefabNames.ShipSteeringWheel : RoyalFleet.RaftMastName;
+                string prefabName = i == 0 ? RoyalFleet.RaftHullName : i == 1 ? PrefabNames.ShipSteeringWheel : RoyalFleet.RaftMastName;
                 GameObject prefab = ZNetScene.instance.GetPrefab(prefabName);
                 if (!prefab) { RoyalFleet.ReportRaft("ValmodRAFT is missing native piece " + prefabName); yield break; }
                 Transform local = manager.MovementController.transform;
